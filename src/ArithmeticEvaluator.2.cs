@@ -1,0 +1,974 @@
+using System;
+using System.Reflection;
+
+public partial class ArithmeticEvaluator
+{
+	private sealed partial class DoubleValue : Frame
+	{
+		public override float ToSingle()
+		{
+			return (float)this.doubleValue;
+		}
+
+		public override double ToDouble()
+		{
+			return this.doubleValue;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			long value;
+			// On 64-bit the double is truncated to a long. On 32-bit it goes through int, so the
+			// IntPtr constructor always gets a value that fits in 32 bits. Unlike ConvertTo, this
+			// path is unchecked.
+			if (IntPtr.Size != 4)
+			{
+				value = (long)this.doubleValue;
+			}
+			else
+			{
+				value = (int)this.doubleValue;
+			}
+			return new IntPtr(value);
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			ulong value;
+			// The width follows the process pointer size, as in ToIntPtr. The cast is unchecked,
+			// so an out-of-range double does not throw here.
+			if (IntPtr.Size == 4)
+			{
+				value = (uint)this.doubleValue;
+			}
+			else
+			{
+				value = (ulong)this.doubleValue;
+			}
+			return new UIntPtr(value);
+		}
+
+		public override object ConvertTo(Type type, bool flag)
+		{
+			if (type == typeof(IntPtr))
+			{
+				// The cast is checked, so a value outside the long range throws OverflowException.
+				// On a 32-bit process the IntPtr constructor also throws when the value does not
+				// fit in 32 bits, so 3e9 is rejected there but accepted on 64-bit.
+				return new IntPtr(checked((long)this.doubleValue));
+			}
+			if (type == typeof(UIntPtr))
+			{
+				return new UIntPtr(checked((ulong)this.doubleValue));
+			}
+			switch (Type.GetTypeCode(type))
+			{
+			case TypeCode.SByte:
+				// Without the flag any value from -128 to 127 is accepted. With the flag the whole
+				// expression is checked, so the value first has to fit a uint: -5.0 gives -5
+				// without the flag and throws with it. Fractions truncate toward zero, so 3.9
+				// gives 3.
+				if (!flag)
+				{
+					return checked((sbyte)this.doubleValue);
+				}
+				return checked((sbyte)(uint)this.doubleValue);
+			case TypeCode.Byte:
+				return checked((byte)this.doubleValue);
+			case TypeCode.Int16:
+				// The flag works as for SByte: without it the range is -32768 to 32767; with it a
+				// negative value throws at the uint step.
+				if (!flag)
+				{
+					return checked((short)this.doubleValue);
+				}
+				return checked((short)(uint)this.doubleValue);
+			case TypeCode.UInt16:
+				return checked((ushort)this.doubleValue);
+			case TypeCode.Int32:
+				return checked((int)this.doubleValue);
+			case TypeCode.UInt32:
+				return checked((uint)this.doubleValue);
+			case TypeCode.Int64:
+				return checked((long)this.doubleValue);
+			case TypeCode.UInt64:
+				return checked((ulong)this.doubleValue);
+			case TypeCode.Double:
+				return this.doubleValue;
+			// Single, Boolean, Char, Decimal, String and every other type code end here and throw
+			// ArgumentException. A float target has to be reached through ToSingle.
+			default:
+				throw new ArgumentException();
+			}
+		}
+	}
+
+	private sealed partial class StringValue : Frame
+	{
+		private string stringValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(string);
+		}
+
+		/// <summary>
+		/// A string reports TypeCode.Object, not TypeCode.String, so code that switches on the type
+		/// code treats it like any other reference.
+		/// </summary>
+		public override TypeCode GetTypeCode()
+		{
+			return TypeCode.Object;
+		}
+
+		public override TypedValue Clone()
+		{
+			return new StringValue(this.stringValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.stringValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.stringValue = (value != null) ? Convert.ToString(value) : null;
+		}
+
+		/// <summary>
+		/// Any non-null string counts as true, whatever its content. Only a null string counts as
+		/// false.
+		/// </summary>
+		public override bool ToBoolean()
+		{
+			return this.stringValue != null;
+		}
+
+		public override string ToString()
+		{
+			return this.stringValue;
+		}
+	}
+
+	private sealed partial class Int16Value : TypedValue
+	{
+		private short shortValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(short);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new Int16Value(this.shortValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.shortValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.shortValue = Convert.ToInt16(value);
+		}
+
+		/// <summary>
+		/// The value is widened to Int32Value, which keeps its sign: -1 stays -1.
+		/// </summary>
+		public override Frame AsReference()
+		{
+			return new Int32Value(this.ToInt322());
+		}
+
+		/// <summary>
+		/// Only the low 8 bits are kept: 300 gives 44 and -1 gives -1.
+		/// </summary>
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.shortValue;
+		}
+
+		/// <summary>
+		/// Only the low 8 bits are kept: -1 gives 255.
+		/// </summary>
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.shortValue);
+		}
+
+		public override short ToInt16()
+		{
+			return this.shortValue;
+		}
+
+		/// <summary>
+		/// A negative value wraps: -1 gives 65535.
+		/// </summary>
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.shortValue;
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.shortValue;
+		}
+
+		/// <summary>
+		/// The value is sign-extended before the reinterpretation, so -1 gives 4294967295.
+		/// </summary>
+		public override uint ToUInt32()
+		{
+			return (uint)this.shortValue;
+		}
+	}
+
+	private sealed partial class UInt16Value : TypedValue
+	{
+		private ushort ushortValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(ushort);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new UInt16Value(this.ushortValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.ushortValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.ushortValue = Convert.ToUInt16(value);
+		}
+
+		public override Frame AsReference()
+		{
+			return new Int32Value(this.ToInt322());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.ushortValue;
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.ushortValue);
+		}
+
+		/// <summary>
+		/// Values from 32768 up wrap negative: 65535 gives -1.
+		/// </summary>
+		public override short ToInt16()
+		{
+			return (short)this.ushortValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return this.ushortValue;
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.ushortValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return this.ushortValue;
+		}
+	}
+
+	private sealed class BoolValue : TypedValue
+	{
+		private bool boolValue;
+
+		public BoolValue(bool receiver)
+		{
+			this.boolValue = receiver;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(bool);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new BoolValue(this.boolValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.boolValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.boolValue = Convert.ToBoolean(value);
+		}
+
+		public override Frame AsReference()
+		{
+			return new Int32Value(this.ToInt322());
+		}
+
+		/// <summary>
+		/// true maps to 1 and false to 0. AsReference and arithmetic see these numbers.
+		/// </summary>
+		public override int ToInt322()
+		{
+			return this.boolValue ? 1 : 0;
+		}
+	}
+
+	private sealed partial class CharValue : TypedValue
+	{
+		private char charValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(char);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new CharValue(this.charValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.charValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.charValue = Convert.ToChar(value);
+		}
+
+		public override Frame AsReference()
+		{
+			return new Int32Value(this.ToInt322());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.charValue;
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.charValue);
+		}
+
+		/// <summary>
+		/// Characters from 0x8000 up wrap negative: 0xFFFF gives -1.
+		/// </summary>
+		public override short ToInt16()
+		{
+			return (short)this.charValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return this.charValue;
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.charValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return this.charValue;
+		}
+	}
+
+	private sealed class ByteValue : TypedValue
+	{
+		private byte byteValue;
+
+		public ByteValue(byte receiver)
+		{
+			this.byteValue = receiver;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(byte);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new ByteValue(this.byteValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.byteValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.byteValue = Convert.ToByte(value);
+		}
+
+		public override Frame AsReference()
+		{
+			return new Int32Value(this.ToInt322());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.byteValue;
+		}
+
+		public override byte ToByte()
+		{
+			return this.byteValue;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.byteValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.byteValue;
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.byteValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.byteValue;
+		}
+	}
+
+	private sealed partial class SByteValue : TypedValue
+	{
+		private sbyte sbyteValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(sbyte);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new SByteValue(this.sbyteValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.sbyteValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.sbyteValue = Convert.ToSByte(value);
+		}
+
+		public override Frame AsReference()
+		{
+			return new Int32Value(this.ToInt322());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return this.sbyteValue;
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.sbyteValue);
+		}
+
+		public override short ToInt16()
+		{
+			return this.sbyteValue;
+		}
+
+		/// <summary>
+		/// The value is sign-extended: -1 gives 65535. The same holds for ToUInt32, where -1 gives
+		/// 4294967295.
+		/// </summary>
+		public override ushort ToUInt16()
+		{
+			return unchecked((ushort)this.sbyteValue);
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.sbyteValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return unchecked((uint)this.sbyteValue);
+		}
+	}
+
+	private sealed partial class UInt32Value : TypedValue
+	{
+		private uint uintValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(uint);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new UInt32Value(this.uintValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.uintValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.uintValue = Convert.ToUInt32(value);
+		}
+
+		/// <summary>
+		/// The bits are reinterpreted, not range-checked: 4294967295 becomes an Int32Value of -1.
+		/// </summary>
+		public override Frame AsReference()
+		{
+			int num = this.ToInt322();
+			return new Int32Value(num);
+		}
+
+		public override sbyte ToSByte()
+		{
+			return unchecked((sbyte)this.uintValue);
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.uintValue);
+		}
+
+		public override short ToInt16()
+		{
+			return unchecked((short)this.uintValue);
+		}
+
+		public override ushort ToUInt16()
+		{
+			return unchecked((ushort)this.uintValue);
+		}
+
+		public override int ToInt322()
+		{
+			return unchecked((int)this.uintValue);
+		}
+
+		public override uint ToUInt32()
+		{
+			return this.uintValue;
+		}
+	}
+
+	private sealed partial class UInt64Value : TypedValue
+	{
+		private ulong ulongValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(ulong);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new UInt64Value(this.ulongValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.ulongValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.ulongValue = Convert.ToUInt64(value);
+		}
+
+		/// <summary>
+		/// The bits are reinterpreted: ulong.MaxValue becomes an Int64Value of -1.
+		/// </summary>
+		public override Frame AsReference()
+		{
+			return new Int64Value(this.ToInt642());
+		}
+
+		/// <summary>
+		/// Every narrowing here keeps only the low bits and never throws.
+		/// </summary>
+		public override sbyte ToSByte()
+		{
+			return unchecked((sbyte)this.ulongValue);
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.ulongValue);
+		}
+
+		public override short ToInt16()
+		{
+			return unchecked((short)this.ulongValue);
+		}
+
+		public override ushort ToUInt16()
+		{
+			return unchecked((ushort)this.ulongValue);
+		}
+
+		public override int ToInt322()
+		{
+			return unchecked((int)this.ulongValue);
+		}
+
+		public override uint ToUInt32()
+		{
+			return unchecked((uint)this.ulongValue);
+		}
+
+		public override long ToInt642()
+		{
+			return unchecked((long)this.ulongValue);
+		}
+
+		public override ulong ToUInt64()
+		{
+			return this.ulongValue;
+		}
+	}
+
+	private sealed partial class ObjectValue : Frame
+	{
+		private object objectValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(object);
+		}
+
+		public override TypeCode GetTypeCode()
+		{
+			return TypeCode.Object;
+		}
+
+		public override TypedValue Clone()
+		{
+			return new ObjectValue(this.objectValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.objectValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.objectValue = value;
+		}
+
+		/// <summary>
+		/// Any non-null object counts as true, including a boxed zero or false.
+		/// </summary>
+		public override bool ToBoolean()
+		{
+			return this.objectValue != null;
+		}
+	}
+
+	private sealed partial class PointerValue : Frame
+	{
+		private object innerObject;
+
+		private Type innerType;
+
+		private TypedValue innerValue;
+
+		/// <summary>
+		/// A null pointer maps to address zero. The wrapper width matches the process, Int32Value
+		/// on 32-bit and Int64Value on 64-bit, so numeric conversions see the real address.
+		/// </summary>
+		private static unsafe TypedValue Wrap(object value)
+		{
+			IntPtr pointer = (value != null) ? new IntPtr(Pointer.Unbox(value)) : IntPtr.Zero;
+			if (IntPtr.Size == 4)
+			{
+				return new Int32Value(pointer.ToInt32());
+			}
+			return new Int64Value(pointer.ToInt64());
+		}
+
+		public override Type GetValueType()
+		{
+			return this.innerType;
+		}
+
+		/// <summary>
+		/// The type code is unsigned and sized to the process: UInt32 on 32-bit and UInt64 on
+		/// 64-bit.
+		/// </summary>
+		public override TypeCode GetTypeCode()
+		{
+			if (IntPtr.Size != 4)
+			{
+				return TypeCode.UInt64;
+			}
+			return TypeCode.UInt32;
+		}
+
+		public override TypedValue Clone()
+		{
+			return new PointerValue(this.innerObject, this.innerType);
+		}
+
+		public override object GetValue()
+		{
+			return this.innerObject;
+		}
+
+		/// <summary>
+		/// innerObject and innerValue must be set together. Every numeric conversion reads
+		/// innerValue, while GetValue and ToPointer read innerObject.
+		/// </summary>
+		public override void SetValue(object value)
+		{
+			this.innerObject = value;
+			this.innerValue = PointerValue.Wrap(value);
+		}
+
+		/// <summary>
+		/// This tests the boxed pointer object for null; a non-null box that holds address zero
+		/// still counts as true.
+		/// </summary>
+		public override bool ToBoolean()
+		{
+			return this.innerObject != null;
+		}
+
+		public override sbyte ToSByte()
+		{
+			return this.innerValue.ToSByte();
+		}
+
+		public override short ToInt16()
+		{
+			return this.innerValue.ToInt16();
+		}
+
+		public override int ToInt322()
+		{
+			return this.innerValue.ToInt322();
+		}
+
+		public override long ToInt642()
+		{
+			return this.innerValue.ToInt642();
+		}
+
+		public override byte ToByte()
+		{
+			return this.innerValue.ToByte();
+		}
+
+		public override ushort ToUInt16()
+		{
+			return this.innerValue.ToUInt16();
+		}
+
+		public override uint ToUInt32()
+		{
+			return this.innerValue.ToUInt32();
+		}
+
+		public override ulong ToUInt64()
+		{
+			return this.innerValue.ToUInt64();
+		}
+
+		public override float ToSingle()
+		{
+			return this.innerValue.ToSingle();
+		}
+
+		public override double ToDouble()
+		{
+			return this.innerValue.ToDouble();
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return this.innerValue.ToIntPtr();
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return this.innerValue.ToUIntPtr();
+		}
+
+		/// <summary>
+		/// The boxed pointer is unboxed directly, not taken from the numeric wrapper.
+		/// </summary>
+		public unsafe override void* ToPointer()
+		{
+			return Pointer.Unbox(this.innerObject);
+		}
+
+		public override object ConvertTo(Type T, bool flag)
+		{
+			return this.innerValue.ConvertTo(T, flag);
+		}
+	}
+
+	private sealed partial class HandleValue : Frame
+	{
+		private object structValue;
+
+		public override Type GetValueType()
+		{
+			return typeof(ValueType);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new HandleValue(this.structValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.structValue;
+		}
+
+		/// <summary>
+		/// Only null or a boxed value type is stored. Any reference-type value throws
+		/// ArgumentException, and the old value is kept.
+		/// </summary>
+		public override void SetValue(object value)
+		{
+			if (value != null)
+			{
+				ValueType valueType = value as ValueType;
+				if (valueType == null)
+				{
+					throw new ArgumentException();
+				}
+			}
+			this.structValue = value;
+		}
+	}
+
+	private sealed class ArrayValue : Frame
+	{
+		private Array arrayValue;
+
+		public ArrayValue(Array receiver)
+		{
+			this.arrayValue = receiver;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(Array);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new ArrayValue(this.arrayValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.arrayValue;
+		}
+
+		/// <summary>
+		/// A value that is not an Array throws InvalidCastException here. Null is stored as is.
+		/// </summary>
+		public override void SetValue(object value)
+		{
+			this.arrayValue = (Array)value;
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.arrayValue != null;
+		}
+	}
+
+	/// <summary>
+	/// Every accessor reports IsNull as true, whatever value it holds.
+	/// </summary>
+	private abstract class Accessor : Frame
+	{
+		public override bool IsNull()
+		{
+			return true;
+		}
+	}
+
+	private sealed partial class BoxedItem : Accessor
+	{
+		private TypedValue innerValue;
+
+		public override Type GetValueType()
+		{
+			return this.innerValue.GetValueType();
+		}
+
+		public override TypedValue Clone()
+		{
+			return new BoxedItem(this.innerValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.innerValue.GetValue();
+		}
+
+		public override void SetValue(object value)
+		{
+			this.innerValue.SetValue(value);
+		}
+
+		/// <summary>
+		/// This tests whether an inner value exists, not the value it holds, so a wrapped false or
+		/// zero still gives true.
+		/// </summary>
+		public override bool ToBoolean()
+		{
+			return this.innerValue != null;
+		}
+	}
+
+	private sealed partial class PairAccessor : Accessor
+	{
+		private TypedValue first;
+
+		private TypedValue second;
+	}
+}

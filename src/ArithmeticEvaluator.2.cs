@@ -3,8 +3,218 @@ using System.Reflection;
 
 public partial class ArithmeticEvaluator
 {
+	private sealed class Int32Value : Frame
+	{
+		private int intValue;
+
+		public Int32Value(int receiver)
+		{
+			this.intValue = receiver;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(int);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new Int32Value(this.intValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.intValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.intValue = Convert.ToInt32(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.intValue != 0;
+		}
+
+		public override int ToInt322()
+		{
+			return this.intValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return unchecked((uint)this.intValue);
+		}
+
+		public override long ToInt642()
+		{
+			return this.intValue;
+		}
+
+		/// <summary>
+		/// The value is zero-extended, as conv.u8 does: -1 gives 4294967295.
+		/// </summary>
+		public override ulong ToUInt64()
+		{
+			return unchecked((uint)this.intValue);
+		}
+
+		public override float ToSingle()
+		{
+			return this.intValue;
+		}
+
+		public override double ToDouble()
+		{
+			return this.intValue;
+		}
+	}
+
+	private sealed class Int64Value : Frame
+	{
+		private long longValue;
+
+		public Int64Value(long receiver)
+		{
+			this.longValue = receiver;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(long);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new Int64Value(this.longValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.longValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.longValue = Convert.ToInt64(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.longValue != 0;
+		}
+
+		public override int ToInt322()
+		{
+			return unchecked((int)this.longValue);
+		}
+
+		public override uint ToUInt32()
+		{
+			return unchecked((uint)this.longValue);
+		}
+
+		public override long ToInt642()
+		{
+			return this.longValue;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return unchecked((ulong)this.longValue);
+		}
+
+		public override float ToSingle()
+		{
+			return this.longValue;
+		}
+
+		public override double ToDouble()
+		{
+			return this.longValue;
+		}
+	}
+
+	private sealed class FloatValue : Frame
+	{
+		private float floatValue;
+
+		public FloatValue(float receiver)
+		{
+			this.floatValue = receiver;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(float);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new FloatValue(this.floatValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.floatValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.floatValue = Convert.ToSingle(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.floatValue != 0f;
+		}
+
+		public override float ToSingle()
+		{
+			return this.floatValue;
+		}
+
+		public override double ToDouble()
+		{
+			return this.floatValue;
+		}
+	}
+
 	private sealed partial class DoubleValue : Frame
 	{
+		private double doubleValue;
+
+		public DoubleValue(double receiver)
+		{
+			this.doubleValue = receiver;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(double);
+		}
+
+		public override TypedValue Clone()
+		{
+			return new DoubleValue(this.doubleValue);
+		}
+
+		public override object GetValue()
+		{
+			return this.doubleValue;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.doubleValue = Convert.ToDouble(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			return this.doubleValue != 0d;
+		}
+
 		public override float ToSingle()
 		{
 			return (float)this.doubleValue;
@@ -107,6 +317,11 @@ public partial class ArithmeticEvaluator
 	{
 		private string stringValue;
 
+		public StringValue(string receiver)
+		{
+			this.stringValue = receiver;
+		}
+
 		public override Type GetValueType()
 		{
 			return typeof(string);
@@ -154,6 +369,11 @@ public partial class ArithmeticEvaluator
 	private sealed partial class Int16Value : TypedValue
 	{
 		private short shortValue;
+
+		public Int16Value(short receiver)
+		{
+			this.shortValue = receiver;
+		}
 
 		public override Type GetValueType()
 		{
@@ -229,6 +449,11 @@ public partial class ArithmeticEvaluator
 	private sealed partial class UInt16Value : TypedValue
 	{
 		private ushort ushortValue;
+
+		public UInt16Value(ushort receiver)
+		{
+			this.ushortValue = receiver;
+		}
 
 		public override Type GetValueType()
 		{
@@ -335,6 +560,11 @@ public partial class ArithmeticEvaluator
 	private sealed partial class CharValue : TypedValue
 	{
 		private char charValue;
+
+		public CharValue(char receiver)
+		{
+			this.charValue = receiver;
+		}
 
 		public override Type GetValueType()
 		{
@@ -464,6 +694,11 @@ public partial class ArithmeticEvaluator
 	{
 		private sbyte sbyteValue;
 
+		public SByteValue(sbyte receiver)
+		{
+			this.sbyteValue = receiver;
+		}
+
 		public override Type GetValueType()
 		{
 			return typeof(sbyte);
@@ -528,6 +763,11 @@ public partial class ArithmeticEvaluator
 	{
 		private uint uintValue;
 
+		public UInt32Value(uint receiver)
+		{
+			this.uintValue = receiver;
+		}
+
 		public override Type GetValueType()
 		{
 			return typeof(uint);
@@ -591,6 +831,11 @@ public partial class ArithmeticEvaluator
 	private sealed partial class UInt64Value : TypedValue
 	{
 		private ulong ulongValue;
+
+		public UInt64Value(ulong receiver)
+		{
+			this.ulongValue = receiver;
+		}
 
 		public override Type GetValueType()
 		{
@@ -668,6 +913,11 @@ public partial class ArithmeticEvaluator
 	{
 		private object objectValue;
 
+		public ObjectValue(object receiver)
+		{
+			this.objectValue = receiver;
+		}
+
 		public override Type GetValueType()
 		{
 			return typeof(object);
@@ -709,6 +959,12 @@ public partial class ArithmeticEvaluator
 		private Type innerType;
 
 		private TypedValue innerValue;
+
+		public PointerValue(object receiver, Type type)
+		{
+			this.innerType = type;
+			this.SetValue(receiver);
+		}
 
 		/// <summary>
 		/// A null pointer maps to address zero. The wrapper width matches the process, Int32Value
@@ -849,6 +1105,11 @@ public partial class ArithmeticEvaluator
 	{
 		private object structValue;
 
+		public HandleValue(object receiver)
+		{
+			this.structValue = receiver;
+		}
+
 		public override Type GetValueType()
 		{
 			return typeof(ValueType);
@@ -921,6 +1182,142 @@ public partial class ArithmeticEvaluator
 	}
 
 	/// <summary>
+	/// The base of every value. A reading that a class does not define comes from its stack form,
+	/// the Frame that AsReference gives.
+	/// </summary>
+	private abstract class TypedValue
+	{
+		public abstract Type GetValueType();
+
+		public abstract TypedValue Clone();
+
+		public abstract object GetValue();
+
+		public abstract void SetValue(object value);
+
+		public abstract Frame AsReference();
+
+		public virtual TypeCode GetTypeCode()
+		{
+			return this.AsReference().GetTypeCode();
+		}
+
+		public virtual bool IsNull()
+		{
+			return false;
+		}
+
+		public virtual TypedValue Resolve()
+		{
+			return this;
+		}
+
+		/// <summary>
+		/// A Frame is its own stack form, so a reading that it lacks throws instead of recursing.
+		/// </summary>
+		private Frame StackForm()
+		{
+			Frame frame = this.AsReference();
+			if (frame == this)
+			{
+				throw new InvalidOperationException();
+			}
+			return frame;
+		}
+
+		public virtual bool ToBoolean()
+		{
+			return this.StackForm().ToBoolean();
+		}
+
+		public virtual sbyte ToSByte()
+		{
+			return this.StackForm().ToSByte();
+		}
+
+		public virtual byte ToByte()
+		{
+			return this.StackForm().ToByte();
+		}
+
+		public virtual short ToInt16()
+		{
+			return this.StackForm().ToInt16();
+		}
+
+		public virtual ushort ToUInt16()
+		{
+			return this.StackForm().ToUInt16();
+		}
+
+		public virtual int ToInt322()
+		{
+			return this.StackForm().ToInt322();
+		}
+
+		public virtual uint ToUInt32()
+		{
+			return this.StackForm().ToUInt32();
+		}
+
+		public virtual long ToInt642()
+		{
+			return this.StackForm().ToInt642();
+		}
+
+		public virtual ulong ToUInt64()
+		{
+			return this.StackForm().ToUInt64();
+		}
+
+		public virtual float ToSingle()
+		{
+			return this.StackForm().ToSingle();
+		}
+
+		public virtual double ToDouble()
+		{
+			return this.StackForm().ToDouble();
+		}
+
+		public virtual IntPtr ToIntPtr()
+		{
+			return this.StackForm().ToIntPtr();
+		}
+
+		public virtual UIntPtr ToUIntPtr()
+		{
+			return this.StackForm().ToUIntPtr();
+		}
+
+		public virtual unsafe void* ToPointer()
+		{
+			return this.StackForm().ToPointer();
+		}
+
+		public virtual object ConvertTo(Type type, bool flag)
+		{
+			return this.StackForm().ConvertTo(type, flag);
+		}
+	}
+
+	/// <summary>
+	/// A value already in its stack form. Its type code is the code of its value type.
+	/// </summary>
+	private abstract class Frame : TypedValue
+	{
+		public override Frame AsReference()
+		{
+			return this;
+		}
+
+		public override TypeCode GetTypeCode()
+		{
+			return Type.GetTypeCode(this.GetValueType());
+		}
+	}
+
+	/// <summary>
 	/// Every accessor reports IsNull as true, whatever value it holds.
 	/// </summary>
 	private abstract class Accessor : Frame
@@ -934,6 +1331,11 @@ public partial class ArithmeticEvaluator
 	private sealed partial class BoxedItem : Accessor
 	{
 		private TypedValue innerValue;
+
+		public BoxedItem(TypedValue receiver)
+		{
+			this.innerValue = receiver;
+		}
 
 		public override Type GetValueType()
 		{

@@ -70,6 +70,11 @@ public partial class ArithmeticEvaluator {
 
 		private int index;
 
+		public ArrayElementAccessor(Array array, int index) {
+			this.array = array;
+			this.index = index;
+		}
+
 		public override Type GetValueType() {
 			return array.GetType().GetElementType();
 		}
@@ -112,6 +117,10 @@ public partial class ArithmeticEvaluator {
 	private sealed partial class MethodAccessor : Frame {
 		private MethodBase method;
 
+		public MethodAccessor(MethodBase method) {
+			this.method = method;
+		}
+
 		public override Type GetValueType() {
 			return typeof(MethodBase);
 		}
@@ -145,6 +154,10 @@ public partial class ArithmeticEvaluator {
 		private IntPtr address;
 
 		private TypedValue wrapped;
+
+		public IntPtrAccessor(IntPtr address) {
+			SetValue(address);
+		}
 
 		/// <summary>
 		/// Wraps the address as a signed integer of the process's pointer width, so the numeric
@@ -252,6 +265,10 @@ public partial class ArithmeticEvaluator {
 
 		private TypedValue wrapped;
 
+		public UIntPtrAccessor(UIntPtr address) {
+			SetValue(address);
+		}
+
 		/// <summary>
 		/// The unsigned address is reinterpreted as signed at the same width. On a 32-bit process
 		/// 0xFFFFFFFF becomes Int32 -1, so the signed conversions see negative values.
@@ -353,6 +370,10 @@ public partial class ArithmeticEvaluator {
 		private Enum enumValue;
 
 		private TypedValue wrapped;
+
+		public EnumAccessor(Enum enumValue) {
+			SetValue(enumValue);
+		}
 
 		/// <summary>
 		/// Sign-extends signed underlying types and zero-extends unsigned ones. Unsigned 32- and
@@ -485,6 +506,11 @@ public partial class ArithmeticEvaluator {
 
 		private Type targetType;
 
+		public PointerAccessor(IntPtr address, Type targetType) {
+			this.address = address;
+			this.targetType = targetType;
+		}
+
 		public override Type GetValueType() {
 			return typeof(Pointer);
 		}
@@ -510,6 +536,18 @@ public partial class ArithmeticEvaluator {
 			// memory at the address.
 			if (targetType.IsValueType) {
 				return Marshal.PtrToStructure(address, targetType);
+			}
+			throw new InvalidOperationException();
+		}
+
+		/// <summary>
+		/// Only value types can be written, by copying the struct to the address with Marshal. A
+		/// reference type target throws, as GetValue does.
+		/// </summary>
+		public override void SetValue(object value) {
+			if (targetType.IsValueType) {
+				Marshal.StructureToPtr(value, address, false);
+				return;
 			}
 			throw new InvalidOperationException();
 		}

@@ -1,6 +1,142 @@
 using System;
+using System.Reflection;
+using System.Reflection.Emit;
 
 public partial class ArithmeticEvaluator {
+	/// <summary>
+	/// Evaluates one instruction. operands are its stack operands in push order, followed by its
+	/// inline operand where it has one. A reference comes back as itself, so that a later call can
+	/// take it; any other result comes back as its value.
+	/// </summary>
+	public object Evaluate(OpCode opCode, params object[] operands) {
+		object result = Execute(opCode.Name, Array.ConvertAll(operands, CreateValue));
+		TypedValue value = result as TypedValue;
+		if (value == null || value.IsNull())
+			return result;
+		return value.GetValue();
+	}
+
+	private object Execute(string name, TypedValue[] values) {
+		bool checkOverflow = name.Contains(".ovf");
+		bool isUnsigned = name.EndsWith(".un");
+		switch (name) {
+		case "sub":
+		case "sub.ovf":
+		case "sub.ovf.un":
+			return Subtract(values[0], values[1], checkOverflow, isUnsigned);
+		case "mul":
+		case "mul.ovf":
+		case "mul.ovf.un":
+			return Multiply(values[0], values[1], checkOverflow, isUnsigned);
+		case "div":
+		case "div.un":
+			return Divide(values[0], values[1], isUnsigned);
+		case "rem":
+		case "rem.un":
+			return Remainder(values[0], values[1], isUnsigned);
+		case "and":
+			return FoldBitwiseAnd(values[0], values[1]);
+		case "or":
+			return FoldBinaryLong(values[0], values[1]);
+		case "xor":
+			return FoldBinaryInt(values[0], values[1]);
+		case "shl":
+			return FoldShiftLeft(values[0], values[1]);
+		case "shr":
+		case "shr.un":
+			return FoldShiftRight(values[0], values[1], isUnsigned);
+		case "not":
+			return FoldBitwiseNot(values[0]);
+		case "neg":
+			return FoldNegate(values[0]);
+		// A pair that CompareOperands does not compare gives true for the .un forms, as an
+		// unordered pair does in CIL, and false for the others.
+		case "ceq":
+			return CompareOperands(values[0], values[1], false, 1) == 0 ? 1 : 0;
+		case "cgt":
+		case "cgt.un":
+			return CompareOperands(values[0], values[1], isUnsigned, isUnsigned ? 1 : -1) == 1 ? 1 : 0;
+		case "clt":
+		case "clt.un":
+			return CompareOperands(values[0], values[1], isUnsigned, isUnsigned ? -1 : 1) == -1 ? 1 : 0;
+		case "brtrue":
+			return values[0].ToBoolean();
+		case "brfalse":
+			return !values[0].ToBoolean();
+		}
+		throw new ArgumentException(name);
+	}
+
+	/// <summary>
+	/// Picks an operand's value class from its runtime type. A reference that an earlier call gave
+	/// back is used as it is.
+	/// </summary>
+	private static TypedValue CreateValue(object operand) {
+		switch (operand) {
+		case TypedValue value:
+			return value;
+		case Enum value:
+			return new EnumAccessor(value);
+		case int value:
+			return new Int32Value(value);
+		case long value:
+			return new Int64Value(value);
+		case float value:
+			return new FloatValue(value);
+		case double value:
+			return new DoubleValue(value);
+		case short value:
+			return new Int16Value(value);
+		case ushort value:
+			return new UInt16Value(value);
+		case sbyte value:
+			return new SByteValue(value);
+		case byte value:
+			return new ByteValue(value);
+		case char value:
+			return new CharValue(value);
+		case bool value:
+			return new BoolValue(value);
+		case uint value:
+			return new UInt32Value(value);
+		case ulong value:
+			return new UInt64Value(value);
+		case string value:
+			return new StringValue(value);
+		case IntPtr value:
+			return new IntPtrAccessor(value);
+		case UIntPtr value:
+			return new UIntPtrAccessor(value);
+		// A boxed pointer does not tell its type.
+		case Pointer value:
+			return new PointerValue(value, typeof(void*));
+		case Array value:
+			return new ArrayValue(value);
+		case MethodBase value:
+			return new MethodAccessor(value);
+		case ValueType value:
+			return new HandleValue(value);
+		}
+		return new ObjectValue(operand);
+	}
+
+	private static readonly TypeCode[] MergeOrder = { TypeCode.Object, TypeCode.Double, TypeCode.Single, TypeCode.UInt64, TypeCode.UInt32, TypeCode.Int64, TypeCode.Int32 };
+
+	/// <summary>
+	/// The type code an operation works at: Object when either operand is an object, else the
+	/// widest present in the order Double, Single, the pointer codes, Int64, Int32. A pair with
+	/// none of these gives Empty, which no operation takes.
+	/// </summary>
+	private static TypeCode MergeTypeCodes(TypedValue left, TypedValue right) {
+		TypeCode leftType = left.GetTypeCode();
+		TypeCode rightType = right.GetTypeCode();
+		foreach (TypeCode type in MergeOrder) {
+			if (leftType == type || rightType == type)
+				return type;
+		}
+		return TypeCode.Empty;
+	}
+
 	private TypedValue FoldBinaryInt(TypedValue left, TypedValue right) {
 		TypeCode type = MergeTypeCodes(left, right);
 		switch (type) {

@@ -133,7 +133,7 @@ public partial class ArithmeticEvaluator {
         case TypeCode.Single: {
             float first = (isUnsigned ? left.Resolve() : left).ToSingle();
             float second = (isUnsigned ? right.Resolve() : right).ToSingle();
-            return new DoubleValue(first * second);
+            return new FloatValue(first * second);
         }
         case TypeCode.Double: {
             double first = (isUnsigned ? left.Resolve() : left).ToDouble();

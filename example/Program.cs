@@ -1,0 +1,7 @@
+using System;
+using System.Reflection.Emit;
+
+ArithmeticEvaluator evaluator = new ArithmeticEvaluator();
+Console.WriteLine("sub 7 10 = " + evaluator.Evaluate(OpCodes.Sub, 7, 10));
+Console.WriteLine("shr.un -8 1 = " + evaluator.Evaluate(OpCodes.Shr_Un, -8, 1));
+Console.WriteLine("clt.un -1 1 = " + evaluator.Evaluate(OpCodes.Clt_Un, -1, 1));

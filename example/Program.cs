@@ -5,3 +5,4 @@ ArithmeticEvaluator evaluator = new ArithmeticEvaluator();
 Console.WriteLine("sub 7 10 = " + evaluator.Evaluate(OpCodes.Sub, 7, 10));
 Console.WriteLine("shr.un -8 1 = " + evaluator.Evaluate(OpCodes.Shr_Un, -8, 1));
 Console.WriteLine("clt.un -1 1 = " + evaluator.Evaluate(OpCodes.Clt_Un, -1, 1));
+Console.WriteLine("conv.ovf.u4.un -1 = " + evaluator.Evaluate(OpCodes.Conv_Ovf_U4_Un, -1));

@@ -37,6 +37,26 @@ public partial class ArithmeticEvaluator
 			return this.intValue != 0;
 		}
 
+		public override sbyte ToSByte()
+		{
+			return unchecked((sbyte)this.intValue);
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.intValue);
+		}
+
+		public override short ToInt16()
+		{
+			return unchecked((short)this.intValue);
+		}
+
+		public override ushort ToUInt16()
+		{
+			return unchecked((ushort)this.intValue);
+		}
+
 		public override int ToInt322()
 		{
 			return this.intValue;
@@ -68,6 +88,36 @@ public partial class ArithmeticEvaluator
 		public override double ToDouble()
 		{
 			return this.intValue;
+		}
+
+		/// <summary>
+		/// The value is sign-extended, as conv.i does; ToUIntPtr zero-extends it, as conv.u does.
+		/// </summary>
+		public override IntPtr ToIntPtr()
+		{
+			return (IntPtr)this.intValue;
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return (UIntPtr)unchecked((uint)this.intValue);
+		}
+
+		/// <summary>
+		/// With the flag the bits are read as unsigned, so -1 is 4294967295; the checked conversion
+		/// itself is Int64Value's.
+		/// </summary>
+		public override object ConvertTo(Type type, bool flag)
+		{
+			return new Int64Value(flag ? (long)this.ToUInt32() : this.intValue).ConvertTo(type, false);
+		}
+
+		/// <summary>
+		/// Gives a value whose floating readings see the bits as unsigned: -1 reads as 4294967295.0.
+		/// </summary>
+		public override TypedValue Resolve()
+		{
+			return new DoubleValue(this.ToUInt32());
 		}
 	}
 
@@ -105,6 +155,26 @@ public partial class ArithmeticEvaluator
 			return this.longValue != 0;
 		}
 
+		public override sbyte ToSByte()
+		{
+			return unchecked((sbyte)this.longValue);
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.longValue);
+		}
+
+		public override short ToInt16()
+		{
+			return unchecked((short)this.longValue);
+		}
+
+		public override ushort ToUInt16()
+		{
+			return unchecked((ushort)this.longValue);
+		}
+
 		public override int ToInt322()
 		{
 			return unchecked((int)this.longValue);
@@ -133,6 +203,63 @@ public partial class ArithmeticEvaluator
 		public override double ToDouble()
 		{
 			return this.longValue;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return unchecked((IntPtr)this.longValue);
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return unchecked((UIntPtr)(ulong)this.longValue);
+		}
+
+		/// <summary>
+		/// Checked, as DoubleValue.ConvertTo is. With the flag the bits are read as unsigned, so -1
+		/// is 18446744073709551615 and fits no target but UInt64.
+		/// </summary>
+		public override object ConvertTo(Type type, bool flag)
+		{
+			decimal value = flag ? this.ToUInt64() : this.longValue;
+			if (type == typeof(IntPtr))
+			{
+				return new IntPtr((long)value);
+			}
+			if (type == typeof(UIntPtr))
+			{
+				return new UIntPtr((ulong)value);
+			}
+			switch (Type.GetTypeCode(type))
+			{
+			case TypeCode.SByte:
+				return (sbyte)value;
+			case TypeCode.Byte:
+				return (byte)value;
+			case TypeCode.Int16:
+				return (short)value;
+			case TypeCode.UInt16:
+				return (ushort)value;
+			case TypeCode.Int32:
+				return (int)value;
+			case TypeCode.UInt32:
+				return (uint)value;
+			case TypeCode.Int64:
+				return (long)value;
+			case TypeCode.UInt64:
+				return (ulong)value;
+			default:
+				throw new ArgumentException();
+			}
+		}
+
+		/// <summary>
+		/// Gives a value whose floating readings see the bits as unsigned: -1 reads as
+		/// 18446744073709551615.0.
+		/// </summary>
+		public override TypedValue Resolve()
+		{
+			return new DoubleValue(this.ToUInt64());
 		}
 	}
 
@@ -170,6 +297,46 @@ public partial class ArithmeticEvaluator
 			return this.floatValue != 0f;
 		}
 
+		public override sbyte ToSByte()
+		{
+			return unchecked((sbyte)this.floatValue);
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.floatValue);
+		}
+
+		public override short ToInt16()
+		{
+			return unchecked((short)this.floatValue);
+		}
+
+		public override ushort ToUInt16()
+		{
+			return unchecked((ushort)this.floatValue);
+		}
+
+		public override int ToInt322()
+		{
+			return unchecked((int)this.floatValue);
+		}
+
+		public override uint ToUInt32()
+		{
+			return unchecked((uint)this.floatValue);
+		}
+
+		public override long ToInt642()
+		{
+			return unchecked((long)this.floatValue);
+		}
+
+		public override ulong ToUInt64()
+		{
+			return unchecked((ulong)this.floatValue);
+		}
+
 		public override float ToSingle()
 		{
 			return this.floatValue;
@@ -178,6 +345,24 @@ public partial class ArithmeticEvaluator
 		public override double ToDouble()
 		{
 			return this.floatValue;
+		}
+
+		/// <summary>
+		/// The address readings and ConvertTo are DoubleValue's, which holds every float exactly.
+		/// </summary>
+		public override IntPtr ToIntPtr()
+		{
+			return new DoubleValue(this.floatValue).ToIntPtr();
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return new DoubleValue(this.floatValue).ToUIntPtr();
+		}
+
+		public override object ConvertTo(Type type, bool flag)
+		{
+			return new DoubleValue(this.floatValue).ConvertTo(type, flag);
 		}
 	}
 
@@ -213,6 +398,46 @@ public partial class ArithmeticEvaluator
 		public override bool ToBoolean()
 		{
 			return this.doubleValue != 0d;
+		}
+
+		public override sbyte ToSByte()
+		{
+			return unchecked((sbyte)this.doubleValue);
+		}
+
+		public override byte ToByte()
+		{
+			return unchecked((byte)this.doubleValue);
+		}
+
+		public override short ToInt16()
+		{
+			return unchecked((short)this.doubleValue);
+		}
+
+		public override ushort ToUInt16()
+		{
+			return unchecked((ushort)this.doubleValue);
+		}
+
+		public override int ToInt322()
+		{
+			return unchecked((int)this.doubleValue);
+		}
+
+		public override uint ToUInt32()
+		{
+			return unchecked((uint)this.doubleValue);
+		}
+
+		public override long ToInt642()
+		{
+			return unchecked((long)this.doubleValue);
+		}
+
+		public override ulong ToUInt64()
+		{
+			return unchecked((ulong)this.doubleValue);
 		}
 
 		public override float ToSingle()

@@ -63,6 +63,62 @@ public partial class ArithmeticEvaluator {
 			return values[0].ToBoolean();
 		case "brfalse":
 			return !values[0].ToBoolean();
+		case "conv.i1":
+			return values[0].ToSByte();
+		case "conv.i2":
+			return values[0].ToInt16();
+		case "conv.i4":
+			return values[0].ToInt322();
+		case "conv.i8":
+			return values[0].ToInt642();
+		case "conv.u1":
+			return values[0].ToByte();
+		case "conv.u2":
+			return values[0].ToUInt16();
+		case "conv.u4":
+			return values[0].ToUInt32();
+		case "conv.u8":
+			return values[0].ToUInt64();
+		case "conv.r4":
+			return values[0].ToSingle();
+		case "conv.r8":
+			return values[0].ToDouble();
+		case "conv.i":
+			return values[0].ToIntPtr();
+		case "conv.u":
+			return values[0].ToUIntPtr();
+		case "conv.r.un":
+			return values[0].Resolve().ToDouble();
+		case "conv.ovf.i1":
+		case "conv.ovf.i1.un":
+			return values[0].ConvertTo(typeof(sbyte), isUnsigned);
+		case "conv.ovf.i2":
+		case "conv.ovf.i2.un":
+			return values[0].ConvertTo(typeof(short), isUnsigned);
+		case "conv.ovf.i4":
+		case "conv.ovf.i4.un":
+			return values[0].ConvertTo(typeof(int), isUnsigned);
+		case "conv.ovf.i8":
+		case "conv.ovf.i8.un":
+			return values[0].ConvertTo(typeof(long), isUnsigned);
+		case "conv.ovf.u1":
+		case "conv.ovf.u1.un":
+			return values[0].ConvertTo(typeof(byte), isUnsigned);
+		case "conv.ovf.u2":
+		case "conv.ovf.u2.un":
+			return values[0].ConvertTo(typeof(ushort), isUnsigned);
+		case "conv.ovf.u4":
+		case "conv.ovf.u4.un":
+			return values[0].ConvertTo(typeof(uint), isUnsigned);
+		case "conv.ovf.u8":
+		case "conv.ovf.u8.un":
+			return values[0].ConvertTo(typeof(ulong), isUnsigned);
+		case "conv.ovf.i":
+		case "conv.ovf.i.un":
+			return values[0].ConvertTo(typeof(IntPtr), isUnsigned);
+		case "conv.ovf.u":
+		case "conv.ovf.u.un":
+			return values[0].ConvertTo(typeof(UIntPtr), isUnsigned);
 		}
 		throw new ArgumentException(name);
 	}

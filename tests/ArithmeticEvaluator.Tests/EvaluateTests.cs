@@ -72,4 +72,51 @@ public class EvaluateTests {
 		Assert.Equal(false, evaluator.Evaluate(OpCodes.Brtrue, IntPtr.Zero));
 		Assert.Equal(true, evaluator.Evaluate(OpCodes.Brfalse, 0));
 	}
+
+	private enum Mask : uint {
+		All = 0xFFFFFFFF
+	}
+
+	[Fact]
+	public void Conversions() {
+		Assert.Equal((sbyte)44, evaluator.Evaluate(OpCodes.Conv_I1, 300));
+		Assert.Equal((byte)255, evaluator.Evaluate(OpCodes.Conv_U1, -1));
+		Assert.Equal((sbyte)44, evaluator.Evaluate(OpCodes.Conv_I1, (short)300));
+		Assert.Equal(4294967295u, evaluator.Evaluate(OpCodes.Conv_U4, (short)-1));
+		Assert.Equal((short)-1, evaluator.Evaluate(OpCodes.Conv_I2, (char)0xFFFF));
+		Assert.Equal(1, evaluator.Evaluate(OpCodes.Conv_I4, true));
+		Assert.Equal(3, evaluator.Evaluate(OpCodes.Conv_I4, 3.9));
+		Assert.Equal(4294967295ul, evaluator.Evaluate(OpCodes.Conv_U8, -1));
+		Assert.Equal(-1L, evaluator.Evaluate(OpCodes.Conv_I8, -1));
+		Assert.Equal(-1.0, evaluator.Evaluate(OpCodes.Conv_R8, -1));
+	}
+
+	[Fact]
+	public void CheckedConversions() {
+		Assert.Equal((sbyte)3, evaluator.Evaluate(OpCodes.Conv_Ovf_I1, 3.9));
+		Assert.Throws<OverflowException>(() => evaluator.Evaluate(OpCodes.Conv_Ovf_I1, 200.0));
+		Assert.Equal((sbyte)-5, evaluator.Evaluate(OpCodes.Conv_Ovf_I1, -5.0));
+		Assert.Throws<OverflowException>(() => evaluator.Evaluate(OpCodes.Conv_Ovf_I1_Un, -5.0));
+		Assert.Throws<OverflowException>(() => evaluator.Evaluate(OpCodes.Conv_Ovf_U1, -1));
+		Assert.Equal(4294967295u, evaluator.Evaluate(OpCodes.Conv_Ovf_U4_Un, -1));
+		Assert.Throws<OverflowException>(() => evaluator.Evaluate(OpCodes.Conv_Ovf_I4_Un, -1));
+		Assert.Throws<OverflowException>(() => evaluator.Evaluate(OpCodes.Conv_Ovf_I, 1e300));
+	}
+
+	[Fact]
+	public void UnsignedToFloating() {
+		Assert.Equal(4294967295.0, evaluator.Evaluate(OpCodes.Conv_R_Un, -1));
+		Assert.Equal(18446744073709551615.0, evaluator.Evaluate(OpCodes.Conv_R_Un, -1L));
+		Assert.Equal(2147483647.5, evaluator.Evaluate(OpCodes.Div_Un, -1, 2.0));
+	}
+
+	[Fact]
+	public void ConversionsOfWrappedValues() {
+		Assert.Equal(-1, evaluator.Evaluate(OpCodes.Conv_I4, Mask.All));
+		Assert.Equal(4294967295ul, evaluator.Evaluate(OpCodes.Conv_U8, Mask.All));
+		Assert.Equal(5, evaluator.Evaluate(OpCodes.Conv_I4, (IntPtr)5));
+		MethodInfo method = typeof(EvaluateTests).GetMethod(nameof(Conversions));
+		Assert.Equal(method.MethodHandle.GetFunctionPointer(), evaluator.Evaluate(OpCodes.Conv_I, method));
+		Assert.Throws<InvalidOperationException>(() => evaluator.Evaluate(OpCodes.Conv_I4, "x"));
+	}
 }

@@ -119,8 +119,31 @@ public partial class ArithmeticEvaluator {
 		case "conv.ovf.u":
 		case "conv.ovf.u.un":
 			return values[0].ConvertTo(typeof(UIntPtr), isUnsigned);
+		case "ldelema":
+			return new ArrayElementAccessor((Array)values[0].GetValue(), values[1].ToInt322());
+		case "ldflda":
+			return new FieldAccessor((FieldInfo)values[1].GetValue(), values[0].GetValue());
+		case "ldsflda":
+			return new FieldAccessor((FieldInfo)values[0].GetValue(), null);
+		case "box":
+			return new BoxedItem(values[0]);
+		case "ldobj":
+			return Dereference(values).GetValue();
+		case "stobj":
+			Dereference(values).SetValue(values[1].GetValue());
+			return null;
 		}
 		throw new ArgumentException(name);
+	}
+
+	/// <summary>
+	/// A reference is read and written as it is; a native address gets a PointerAccessor of the
+	/// instruction's type, its last operand.
+	/// </summary>
+	private static TypedValue Dereference(TypedValue[] values) {
+		if (values[0].IsNull())
+			return values[0];
+		return new PointerAccessor(values[0].ToIntPtr(), (Type)values[values.Length - 1].GetValue());
 	}
 
 	/// <summary>

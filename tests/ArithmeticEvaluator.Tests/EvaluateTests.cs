@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.InteropServices;
 using Xunit;
 
 public class EvaluateTests {
@@ -118,5 +119,66 @@ public class EvaluateTests {
 		MethodInfo method = typeof(EvaluateTests).GetMethod(nameof(Conversions));
 		Assert.Equal(method.MethodHandle.GetFunctionPointer(), evaluator.Evaluate(OpCodes.Conv_I, method));
 		Assert.Throws<InvalidOperationException>(() => evaluator.Evaluate(OpCodes.Conv_I4, "x"));
+	}
+
+	[Fact]
+	public void ArrayElementReference() {
+		int[] array = { 1, 2, 3 };
+		object reference = evaluator.Evaluate(OpCodes.Ldelema, array, 1);
+		Assert.Equal(2, evaluator.Evaluate(OpCodes.Ldobj, reference));
+		Assert.Null(evaluator.Evaluate(OpCodes.Stobj, reference, 42));
+		Assert.Equal(42, array[1]);
+		GCHandle pin = GCHandle.Alloc(array, GCHandleType.Pinned);
+		try {
+			object first = evaluator.Evaluate(OpCodes.Conv_U, evaluator.Evaluate(OpCodes.Ldelema, array, 0));
+			object second = evaluator.Evaluate(OpCodes.Conv_U, reference);
+			Assert.Equal(4L, evaluator.Evaluate(OpCodes.Sub, second, first));
+		} finally {
+			pin.Free();
+		}
+	}
+
+	private class Holder {
+		public int Number;
+		public static string Text;
+	}
+
+	[Fact]
+	public void FieldReferences() {
+		Holder holder = new Holder();
+		object number = evaluator.Evaluate(OpCodes.Ldflda, holder, typeof(Holder).GetField("Number"));
+		evaluator.Evaluate(OpCodes.Stobj, number, 9);
+		Assert.Equal(9, holder.Number);
+		object text = evaluator.Evaluate(OpCodes.Ldsflda, typeof(Holder).GetField("Text"));
+		evaluator.Evaluate(OpCodes.Stobj, text, "x");
+		Assert.Equal("x", Holder.Text);
+		Assert.Equal("x", evaluator.Evaluate(OpCodes.Ldobj, text));
+	}
+
+	[Fact]
+	public void BoxReference() {
+		object reference = evaluator.Evaluate(OpCodes.Box, 5);
+		evaluator.Evaluate(OpCodes.Stobj, reference, 7);
+		Assert.Equal(7, evaluator.Evaluate(OpCodes.Ldobj, reference));
+		Assert.Equal(true, evaluator.Evaluate(OpCodes.Brtrue, reference));
+	}
+
+	private struct Pair {
+		public int First;
+		public int Second;
+	}
+
+	[Fact]
+	public void NativeMemory() {
+		IntPtr address = Marshal.AllocHGlobal(Marshal.SizeOf<Pair>());
+		try {
+			Marshal.StructureToPtr(new Pair { First = 1, Second = 2 }, address, false);
+			Assert.Equal(new Pair { First = 1, Second = 2 }, evaluator.Evaluate(OpCodes.Ldobj, address, typeof(Pair)));
+			evaluator.Evaluate(OpCodes.Stobj, address, new Pair { First = 3, Second = 4 }, typeof(Pair));
+			Assert.Equal(new Pair { First = 3, Second = 4 }, evaluator.Evaluate(OpCodes.Ldobj, address, typeof(Pair)));
+			Assert.Throws<InvalidOperationException>(() => evaluator.Evaluate(OpCodes.Ldobj, address, typeof(string)));
+		} finally {
+			Marshal.FreeHGlobal(address);
+		}
 	}
 }

@@ -1244,12 +1244,12 @@ public partial class ArithmeticEvaluator
 		}
 
 		/// <summary>
-		/// This tests the boxed pointer object for null; a non-null box that holds address zero
-		/// still counts as true.
+		/// This tests the address, so a null pointer and a box that holds address zero both count
+		/// as false.
 		/// </summary>
 		public override bool ToBoolean()
 		{
-			return this.innerObject != null;
+			return this.innerValue.ToBoolean();
 		}
 
 		public override sbyte ToSByte()
@@ -1313,11 +1313,12 @@ public partial class ArithmeticEvaluator
 		}
 
 		/// <summary>
-		/// The boxed pointer is unboxed directly, not taken from the numeric wrapper.
+		/// The boxed pointer is unboxed directly, not taken from the numeric wrapper. A null pointer
+		/// gives address zero, as in Wrap.
 		/// </summary>
 		public unsafe override void* ToPointer()
 		{
-			return Pointer.Unbox(this.innerObject);
+			return (this.innerObject != null) ? Pointer.Unbox(this.innerObject) : null;
 		}
 
 		public override object ConvertTo(Type T, bool flag)

@@ -66,11 +66,12 @@ public class EvaluateTests {
 	}
 
 	[Fact]
-	public void Truth() {
+	public unsafe void Truth() {
 		Assert.Equal(false, evaluator.Evaluate(OpCodes.Brtrue, 0));
 		Assert.Equal(true, evaluator.Evaluate(OpCodes.Brtrue, ""));
 		Assert.Equal(false, evaluator.Evaluate(OpCodes.Brtrue, (object)null));
 		Assert.Equal(false, evaluator.Evaluate(OpCodes.Brtrue, IntPtr.Zero));
+		Assert.Equal(false, evaluator.Evaluate(OpCodes.Brtrue, Pointer.Box(null, typeof(int*))));
 		Assert.Equal(true, evaluator.Evaluate(OpCodes.Brfalse, 0));
 	}
 

@@ -265,7 +265,7 @@ public partial class ArithmeticEvaluator {
 
 	/// <summary>
 	/// Operands are compared at the widest type present, in the order Double, Single, Int64, Int32.
-	/// If no branch matches, defaultResult is returned.
+	/// If no branch matches, or a floating operand is NaN, defaultResult is returned.
 	/// </summary>
 	private int CompareOperands(TypedValue left, TypedValue right, bool isUnsigned, int defaultResult) {
 		TypeCode leftType = left.GetTypeCode();
@@ -282,10 +282,13 @@ public partial class ArithmeticEvaluator {
 			return rightValue != null ? -1 : 1;
 		}
 
+		// A NaN operand leaves the pair unordered, so defaultResult stands.
 		if (leftType == TypeCode.Double || rightType == TypeCode.Double) {
-			result = left.ToDouble().CompareTo(right.ToDouble());
+			if (!double.IsNaN(left.ToDouble()) && !double.IsNaN(right.ToDouble()))
+				result = left.ToDouble().CompareTo(right.ToDouble());
 		} else if (leftType == TypeCode.Single || rightType == TypeCode.Single) {
-			result = left.ToSingle().CompareTo(right.ToSingle());
+			if (!float.IsNaN(left.ToSingle()) && !float.IsNaN(right.ToSingle()))
+				result = left.ToSingle().CompareTo(right.ToSingle());
 		} else if (leftType == TypeCode.Int64 || rightType == TypeCode.Int64) {
 			// With the unsigned flag set, -1 compares greater than 1, because its bits read as the
 			// largest value.

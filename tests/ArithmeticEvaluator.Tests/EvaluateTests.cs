@@ -63,6 +63,8 @@ public class EvaluateTests {
 		string text = "ab";
 		Assert.Equal(1, evaluator.Evaluate(OpCodes.Ceq, text, text));
 		Assert.Equal(0, evaluator.Evaluate(OpCodes.Ceq, text, new string('a', 1) + "b"));
+		Assert.Equal(0, evaluator.Evaluate(OpCodes.Clt, double.NaN, 1.0));
+		Assert.Equal(1, evaluator.Evaluate(OpCodes.Cgt_Un, float.NaN, 1f));
 	}
 
 	[Fact]

@@ -211,12 +211,12 @@ public partial class ArithmeticEvaluator {
 			return wrapped.ToInt16();
 		}
 
-		public override int ToInt322() {
-			return wrapped.ToInt322();
+		public override int ToInt32() {
+			return wrapped.ToInt32();
 		}
 
-		public override long ToInt642() {
-			return wrapped.ToInt642();
+		public override long ToInt64() {
+			return wrapped.ToInt64();
 		}
 
 		public override byte ToByte() {
@@ -313,12 +313,12 @@ public partial class ArithmeticEvaluator {
 			return wrapped.ToInt16();
 		}
 
-		public override int ToInt322() {
-			return wrapped.ToInt322();
+		public override int ToInt32() {
+			return wrapped.ToInt32();
 		}
 
-		public override long ToInt642() {
-			return wrapped.ToInt642();
+		public override long ToInt64() {
+			return wrapped.ToInt64();
 		}
 
 		public override byte ToByte() {
@@ -448,16 +448,16 @@ public partial class ArithmeticEvaluator {
 			return wrapped.ToUInt16();
 		}
 
-		public override int ToInt322() {
-			return wrapped.ToInt322();
+		public override int ToInt32() {
+			return wrapped.ToInt32();
 		}
 
 		public override uint ToUInt32() {
 			return wrapped.ToUInt32();
 		}
 
-		public override long ToInt642() {
-			return wrapped.ToInt642();
+		public override long ToInt64() {
+			return wrapped.ToInt64();
 		}
 
 		public override ulong ToUInt64() {
@@ -474,14 +474,14 @@ public partial class ArithmeticEvaluator {
 
 		/// <summary>
 		/// Reads at the process's pointer width, so on a 32-bit process a 64-bit enum value is
-		/// taken through ToInt322.
+		/// taken through ToInt32.
 		/// </summary>
 		public override IntPtr ToIntPtr() {
 			long value;
 			if (IntPtr.Size != 4) {
-				value = ToInt642();
+				value = ToInt64();
 			} else {
-				value = ToInt322();
+				value = ToInt32();
 			}
 			return new IntPtr(value);
 		}

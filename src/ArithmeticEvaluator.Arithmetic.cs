@@ -18,8 +18,8 @@ public partial class ArithmeticEvaluator {
                 // Checked, the same inputs throw OverflowException.
                 result = (int)(checkOverflow ? checked(first - second) : first - second);
             } else {
-                int first = left.ToInt322();
-                int second = right.ToInt322();
+                int first = left.ToInt32();
+                int second = right.ToInt32();
                 // Signed overflow, e.g. int.MinValue - 1, throws only when checkOverflow is set;
                 // otherwise it wraps to int.MaxValue.
                 result = checkOverflow ? checked(first - second) : first - second;
@@ -35,8 +35,8 @@ public partial class ArithmeticEvaluator {
                 // is set, and the cast back to long keeps the bit pattern.
                 result = (long)(checkOverflow ? checked(first - second) : first - second);
             } else {
-                long first = left.ToInt642();
-                long second = right.ToInt642();
+                long first = left.ToInt64();
+                long second = right.ToInt64();
                 result = checkOverflow ? checked(first - second) : first - second;
             }
             return new Int64Value(result);
@@ -60,8 +60,8 @@ public partial class ArithmeticEvaluator {
                 uint second = right.ToUInt32();
                 result = (int)(checkOverflow ? checked(first - second) : first - second);
             } else {
-                int first = left.ToInt322();
-                int second = right.ToInt322();
+                int first = left.ToInt32();
+                int second = right.ToInt32();
                 result = checkOverflow ? checked(first - second) : first - second;
             }
             // The merged code is UInt32 here, so whichever operand carries it is the pointer: if
@@ -82,8 +82,8 @@ public partial class ArithmeticEvaluator {
                 ulong second = right.ToUInt64();
                 result = (long)(checkOverflow ? checked(first - second) : first - second);
             } else {
-                long first = left.ToInt642();
-                long second = right.ToInt642();
+                long first = left.ToInt64();
+                long second = right.ToInt64();
                 result = checkOverflow ? checked(first - second) : first - second;
             }
             // Same operand choice as the 32-bit pointer case, keyed on UInt64.
@@ -111,8 +111,8 @@ public partial class ArithmeticEvaluator {
                 // is set, in which case it throws.
                 result = (int)(checkOverflow ? checked(first * second) : first * second);
             } else {
-                int first = left.ToInt322();
-                int second = right.ToInt322();
+                int first = left.ToInt32();
+                int second = right.ToInt32();
                 result = checkOverflow ? checked(first * second) : first * second;
             }
             return new Int32Value(result);
@@ -124,8 +124,8 @@ public partial class ArithmeticEvaluator {
                 ulong second = right.ToUInt64();
                 result = (long)(checkOverflow ? checked(first * second) : first * second);
             } else {
-                long first = left.ToInt642();
-                long second = right.ToInt642();
+                long first = left.ToInt64();
+                long second = right.ToInt64();
                 result = checkOverflow ? checked(first * second) : first * second;
             }
             return new Int64Value(result);
@@ -160,8 +160,8 @@ public partial class ArithmeticEvaluator {
                 // 0xFFFFFFFE, divided by 2, gives 0x7FFFFFFF.
                 return new Int32Value((int)(first / second));
             } else {
-                int first = left.ToInt322();
-                int second = right.ToInt322();
+                int first = left.ToInt32();
+                int second = right.ToInt32();
                 return new Int32Value(first / second);
             }
         case TypeCode.Int64:
@@ -170,8 +170,8 @@ public partial class ArithmeticEvaluator {
                 ulong second = right.ToUInt64();
                 return new Int64Value((long)(first / second));
             } else {
-                long first = left.ToInt642();
-                long second = right.ToInt642();
+                long first = left.ToInt64();
+                long second = right.ToInt64();
                 return new Int64Value(first / second);
             }
         case TypeCode.Single: {
@@ -201,8 +201,8 @@ public partial class ArithmeticEvaluator {
                 uint second = right.ToUInt32();
                 return new Int32Value((int)(first % second));
             } else {
-                int first = left.ToInt322();
-                int second = right.ToInt322();
+                int first = left.ToInt32();
+                int second = right.ToInt32();
                 // The signed remainder takes the sign of the dividend: -7 % 3 is -1.
                 return new Int32Value(first % second);
             }
@@ -212,8 +212,8 @@ public partial class ArithmeticEvaluator {
                 ulong second = right.ToUInt64();
                 return new Int64Value((long)(first % second));
             } else {
-                long first = left.ToInt642();
-                long second = right.ToInt642();
+                long first = left.ToInt64();
+                long second = right.ToInt64();
                 return new Int64Value(first % second);
             }
         default:

@@ -57,7 +57,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((ushort)this.intValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return this.intValue;
 		}
@@ -67,7 +67,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((uint)this.intValue);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return this.intValue;
 		}
@@ -175,7 +175,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((ushort)this.longValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return unchecked((int)this.longValue);
 		}
@@ -185,7 +185,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((uint)this.longValue);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return this.longValue;
 		}
@@ -317,7 +317,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((ushort)this.floatValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return unchecked((int)this.floatValue);
 		}
@@ -327,7 +327,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((uint)this.floatValue);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return unchecked((long)this.floatValue);
 		}
@@ -420,7 +420,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((ushort)this.doubleValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return unchecked((int)this.doubleValue);
 		}
@@ -430,7 +430,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((uint)this.doubleValue);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return unchecked((long)this.doubleValue);
 		}
@@ -625,7 +625,7 @@ public partial class ArithmeticEvaluator
 		/// </summary>
 		public override Frame AsReference()
 		{
-			return new Int32Value(this.ToInt322());
+			return new Int32Value(this.ToInt32());
 		}
 
 		/// <summary>
@@ -657,7 +657,7 @@ public partial class ArithmeticEvaluator
 			return (ushort)this.shortValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)this.shortValue;
 		}
@@ -702,7 +702,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame AsReference()
 		{
-			return new Int32Value(this.ToInt322());
+			return new Int32Value(this.ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -728,7 +728,7 @@ public partial class ArithmeticEvaluator
 			return this.ushortValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)this.ushortValue;
 		}
@@ -770,13 +770,13 @@ public partial class ArithmeticEvaluator
 
 		public override Frame AsReference()
 		{
-			return new Int32Value(this.ToInt322());
+			return new Int32Value(this.ToInt32());
 		}
 
 		/// <summary>
 		/// true maps to 1 and false to 0. AsReference and arithmetic see these numbers.
 		/// </summary>
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return this.boolValue ? 1 : 0;
 		}
@@ -813,7 +813,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame AsReference()
 		{
-			return new Int32Value(this.ToInt322());
+			return new Int32Value(this.ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -839,7 +839,7 @@ public partial class ArithmeticEvaluator
 			return this.charValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)this.charValue;
 		}
@@ -881,7 +881,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame AsReference()
 		{
-			return new Int32Value(this.ToInt322());
+			return new Int32Value(this.ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -904,7 +904,7 @@ public partial class ArithmeticEvaluator
 			return (ushort)this.byteValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)this.byteValue;
 		}
@@ -946,7 +946,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame AsReference()
 		{
-			return new Int32Value(this.ToInt322());
+			return new Int32Value(this.ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -973,7 +973,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((ushort)this.sbyteValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)this.sbyteValue;
 		}
@@ -1018,7 +1018,7 @@ public partial class ArithmeticEvaluator
 		/// </summary>
 		public override Frame AsReference()
 		{
-			int num = this.ToInt322();
+			int num = this.ToInt32();
 			return new Int32Value(num);
 		}
 
@@ -1042,7 +1042,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((ushort)this.uintValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return unchecked((int)this.uintValue);
 		}
@@ -1087,7 +1087,7 @@ public partial class ArithmeticEvaluator
 		/// </summary>
 		public override Frame AsReference()
 		{
-			return new Int64Value(this.ToInt642());
+			return new Int64Value(this.ToInt64());
 		}
 
 		/// <summary>
@@ -1113,7 +1113,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((ushort)this.ulongValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return unchecked((int)this.ulongValue);
 		}
@@ -1123,7 +1123,7 @@ public partial class ArithmeticEvaluator
 			return unchecked((uint)this.ulongValue);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return unchecked((long)this.ulongValue);
 		}
@@ -1262,14 +1262,14 @@ public partial class ArithmeticEvaluator
 			return this.innerValue.ToInt16();
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
-			return this.innerValue.ToInt322();
+			return this.innerValue.ToInt32();
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
-			return this.innerValue.ToInt642();
+			return this.innerValue.ToInt64();
 		}
 
 		public override byte ToByte()
@@ -1476,9 +1476,9 @@ public partial class ArithmeticEvaluator
 			return this.StackForm().ToUInt16();
 		}
 
-		public virtual int ToInt322()
+		public virtual int ToInt32()
 		{
-			return this.StackForm().ToInt322();
+			return this.StackForm().ToInt32();
 		}
 
 		public virtual uint ToUInt32()
@@ -1486,9 +1486,9 @@ public partial class ArithmeticEvaluator
 			return this.StackForm().ToUInt32();
 		}
 
-		public virtual long ToInt642()
+		public virtual long ToInt64()
 		{
-			return this.StackForm().ToInt642();
+			return this.StackForm().ToInt64();
 		}
 
 		public virtual ulong ToUInt64()

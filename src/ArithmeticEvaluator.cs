@@ -68,9 +68,9 @@ public partial class ArithmeticEvaluator {
 		case "conv.i2":
 			return values[0].ToInt16();
 		case "conv.i4":
-			return values[0].ToInt322();
+			return values[0].ToInt32();
 		case "conv.i8":
-			return values[0].ToInt642();
+			return values[0].ToInt64();
 		case "conv.u1":
 			return values[0].ToByte();
 		case "conv.u2":
@@ -120,7 +120,7 @@ public partial class ArithmeticEvaluator {
 		case "conv.ovf.u.un":
 			return values[0].ConvertTo(typeof(UIntPtr), isUnsigned);
 		case "ldelema":
-			return new ArrayElementAccessor((Array)values[0].GetValue(), values[1].ToInt322());
+			return new ArrayElementAccessor((Array)values[0].GetValue(), values[1].ToInt32());
 		case "ldflda":
 			return new FieldAccessor((FieldInfo)values[1].GetValue(), values[0].GetValue());
 		case "ldsflda":
@@ -220,9 +220,9 @@ public partial class ArithmeticEvaluator {
 		TypeCode type = MergeTypeCodes(left, right);
 		switch (type) {
 		case TypeCode.Int32:
-			return new Int32Value(left.ToInt322() ^ right.ToInt322());
+			return new Int32Value(left.ToInt32() ^ right.ToInt32());
 		case TypeCode.Int64:
-			return new Int64Value(left.ToInt642() ^ right.ToInt642());
+			return new Int64Value(left.ToInt64() ^ right.ToInt64());
 		case TypeCode.Single:
 			// On a 32-bit process the floating-point cases yield NaN and on a 64-bit process they
 			// yield zero. The same rule holds for or and and, so all three must stay in step.
@@ -237,9 +237,9 @@ public partial class ArithmeticEvaluator {
 		TypeCode type = MergeTypeCodes(left, right);
 		switch (type) {
 		case TypeCode.Int32:
-			return new Int32Value(left.ToInt322() | right.ToInt322());
+			return new Int32Value(left.ToInt32() | right.ToInt32());
 		case TypeCode.Int64:
-			return new Int64Value(left.ToInt642() | right.ToInt642());
+			return new Int64Value(left.ToInt64() | right.ToInt64());
 		case TypeCode.Single:
 			return new FloatValue(IntPtr.Size == 4 ? float.NaN : 0f);
 		case TypeCode.Double:
@@ -252,9 +252,9 @@ public partial class ArithmeticEvaluator {
 		TypeCode type = MergeTypeCodes(left, right);
 		switch (type) {
 		case TypeCode.Int32:
-			return new Int32Value(left.ToInt322() & right.ToInt322());
+			return new Int32Value(left.ToInt32() & right.ToInt32());
 		case TypeCode.Int64:
-			return new Int64Value(left.ToInt642() & right.ToInt642());
+			return new Int64Value(left.ToInt64() & right.ToInt64());
 		case TypeCode.Single:
 			return new FloatValue(IntPtr.Size == 4 ? float.NaN : 0f);
 		case TypeCode.Double:
@@ -295,12 +295,12 @@ public partial class ArithmeticEvaluator {
 			if (isUnsigned)
 				result = left.ToUInt64().CompareTo(right.ToUInt64());
 			else
-				result = left.ToInt642().CompareTo(right.ToInt642());
+				result = left.ToInt64().CompareTo(right.ToInt64());
 		} else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32) {
 			if (isUnsigned)
 				result = left.ToUInt32().CompareTo(right.ToUInt32());
 			else
-				result = left.ToInt322().CompareTo(right.ToInt322());
+				result = left.ToInt32().CompareTo(right.ToInt32());
 		}
 
 		// CompareTo may return any sign-carrying value, so it is clamped to -1, 0 or 1.
@@ -317,9 +317,9 @@ public partial class ArithmeticEvaluator {
 	private TypedValue FoldBitwiseNot(TypedValue operand) {
 		TypeCode type = operand.GetTypeCode();
 		if (type == TypeCode.Int32)
-			return new Int32Value(~operand.ToInt322());
+			return new Int32Value(~operand.ToInt32());
 		if (type == TypeCode.Int64)
-			return new Int64Value(~operand.ToInt642());
+			return new Int64Value(~operand.ToInt64());
 		throw new InvalidOperationException();
 	}
 
@@ -328,9 +328,9 @@ public partial class ArithmeticEvaluator {
 		case TypeCode.Int32:
 			// Negating int.MinValue wraps back to itself unless the code runs in a checked
 			// context.
-			return new Int32Value(-operand.ToInt322());
+			return new Int32Value(-operand.ToInt32());
 		case TypeCode.Int64:
-			return new Int64Value(-operand.ToInt642());
+			return new Int64Value(-operand.ToInt64());
 		case TypeCode.Single:
 			return new FloatValue(-operand.ToSingle());
 		case TypeCode.Double:
@@ -347,17 +347,17 @@ public partial class ArithmeticEvaluator {
 				// The shift count is masked to its low five bits, so a count of 33 shifts by 1.
 				// The value is shifted as unsigned, filling with zeros, so -8 shifted by 1 gives
 				// 0x7FFFFFFC.
-				return new Int32Value((int)(value >> (right.ToInt322() & 31)));
+				return new Int32Value((int)(value >> (right.ToInt32() & 31)));
 			}
-			return new Int32Value(left.ToInt322() >> (right.ToInt322() & 31));
+			return new Int32Value(left.ToInt32() >> (right.ToInt32() & 31));
 		}
 		if (type == TypeCode.Int64) {
 			if (isUnsigned) {
 				ulong value = left.ToUInt64();
 				// The 64-bit count keeps its low six bits, so a count of 65 shifts by 1.
-				return new Int64Value((long)(value >> (right.ToInt322() & 63)));
+				return new Int64Value((long)(value >> (right.ToInt32() & 63)));
 			}
-			return new Int64Value(left.ToInt642() >> (right.ToInt322() & 63));
+			return new Int64Value(left.ToInt64() >> (right.ToInt32() & 63));
 		}
 		throw new InvalidOperationException();
 	}
@@ -365,9 +365,9 @@ public partial class ArithmeticEvaluator {
 	private TypedValue FoldShiftLeft(TypedValue left, TypedValue right) {
 		TypeCode type = left.GetTypeCode();
 		if (type == TypeCode.Int32)
-			return new Int32Value(left.ToInt322() << (right.ToInt322() & 31));
+			return new Int32Value(left.ToInt32() << (right.ToInt32() & 31));
 		if (type == TypeCode.Int64)
-			return new Int64Value(left.ToInt642() << (right.ToInt322() & 63));
+			return new Int64Value(left.ToInt64() << (right.ToInt32() & 63));
 		throw new InvalidOperationException();
 	}
 }

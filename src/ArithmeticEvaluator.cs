@@ -37,9 +37,9 @@ public partial class ArithmeticEvaluator {
 		case "and":
 			return FoldBitwiseAnd(values[0], values[1]);
 		case "or":
-			return FoldBinaryLong(values[0], values[1]);
+			return FoldBitwiseOr(values[0], values[1]);
 		case "xor":
-			return FoldBinaryInt(values[0], values[1]);
+			return FoldBitwiseXor(values[0], values[1]);
 		case "shl":
 			return FoldShiftLeft(values[0], values[1]);
 		case "shr":
@@ -216,7 +216,7 @@ public partial class ArithmeticEvaluator {
 		return TypeCode.Empty;
 	}
 
-	private TypedValue FoldBinaryInt(TypedValue left, TypedValue right) {
+	private TypedValue FoldBitwiseXor(TypedValue left, TypedValue right) {
 		TypeCode type = MergeTypeCodes(left, right);
 		switch (type) {
 		case TypeCode.Int32:
@@ -233,7 +233,7 @@ public partial class ArithmeticEvaluator {
 		throw new InvalidOperationException();
 	}
 
-	private TypedValue FoldBinaryLong(TypedValue left, TypedValue right) {
+	private TypedValue FoldBitwiseOr(TypedValue left, TypedValue right) {
 		TypeCode type = MergeTypeCodes(left, right);
 		switch (type) {
 		case TypeCode.Int32:

@@ -623,7 +623,7 @@ public partial class ArithmeticEvaluator
 		/// <summary>
 		/// The value is widened to Int32Value, which keeps its sign: -1 stays -1.
 		/// </summary>
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return new Int32Value(this.ToInt32());
 		}
@@ -700,7 +700,7 @@ public partial class ArithmeticEvaluator
 			this.ushortValue = Convert.ToUInt16(value);
 		}
 
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return new Int32Value(this.ToInt32());
 		}
@@ -768,13 +768,13 @@ public partial class ArithmeticEvaluator
 			this.boolValue = Convert.ToBoolean(value);
 		}
 
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return new Int32Value(this.ToInt32());
 		}
 
 		/// <summary>
-		/// true maps to 1 and false to 0. AsReference and arithmetic see these numbers.
+		/// true maps to 1 and false to 0. AsFrame and arithmetic see these numbers.
 		/// </summary>
 		public override int ToInt32()
 		{
@@ -811,7 +811,7 @@ public partial class ArithmeticEvaluator
 			this.charValue = Convert.ToChar(value);
 		}
 
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return new Int32Value(this.ToInt32());
 		}
@@ -879,7 +879,7 @@ public partial class ArithmeticEvaluator
 			this.byteValue = Convert.ToByte(value);
 		}
 
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return new Int32Value(this.ToInt32());
 		}
@@ -944,7 +944,7 @@ public partial class ArithmeticEvaluator
 			this.sbyteValue = Convert.ToSByte(value);
 		}
 
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return new Int32Value(this.ToInt32());
 		}
@@ -1016,7 +1016,7 @@ public partial class ArithmeticEvaluator
 		/// <summary>
 		/// The bits are reinterpreted, not range-checked: 4294967295 becomes an Int32Value of -1.
 		/// </summary>
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			int num = this.ToInt32();
 			return new Int32Value(num);
@@ -1085,7 +1085,7 @@ public partial class ArithmeticEvaluator
 		/// <summary>
 		/// The bits are reinterpreted: ulong.MaxValue becomes an Int64Value of -1.
 		/// </summary>
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return new Int64Value(this.ToInt64());
 		}
@@ -1409,7 +1409,7 @@ public partial class ArithmeticEvaluator
 
 	/// <summary>
 	/// The base of every value. A reading that a class does not define comes from its stack form,
-	/// the Frame that AsReference gives.
+	/// the Frame that AsFrame gives.
 	/// </summary>
 	private abstract class TypedValue
 	{
@@ -1421,14 +1421,14 @@ public partial class ArithmeticEvaluator
 
 		public abstract void SetValue(object value);
 
-		public abstract Frame AsReference();
+		public abstract Frame AsFrame();
 
 		public virtual TypeCode GetTypeCode()
 		{
-			return this.AsReference().GetTypeCode();
+			return this.AsFrame().GetTypeCode();
 		}
 
-		public virtual bool IsNull()
+		public virtual bool IsReference()
 		{
 			return false;
 		}
@@ -1443,7 +1443,7 @@ public partial class ArithmeticEvaluator
 		/// </summary>
 		private Frame StackForm()
 		{
-			Frame frame = this.AsReference();
+			Frame frame = this.AsFrame();
 			if (frame == this)
 			{
 				throw new InvalidOperationException();
@@ -1532,7 +1532,7 @@ public partial class ArithmeticEvaluator
 	/// </summary>
 	private abstract class Frame : TypedValue
 	{
-		public override Frame AsReference()
+		public override Frame AsFrame()
 		{
 			return this;
 		}
@@ -1544,11 +1544,11 @@ public partial class ArithmeticEvaluator
 	}
 
 	/// <summary>
-	/// Every accessor reports IsNull as true, whatever value it holds.
+	/// Every accessor is a reference, whatever value it holds.
 	/// </summary>
 	private abstract class Accessor : Frame
 	{
-		public override bool IsNull()
+		public override bool IsReference()
 		{
 			return true;
 		}

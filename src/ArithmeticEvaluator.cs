@@ -11,7 +11,7 @@ public partial class ArithmeticEvaluator {
 	public object Evaluate(OpCode opCode, params object[] operands) {
 		object result = Execute(opCode.Name, Array.ConvertAll(operands, CreateValue));
 		TypedValue value = result as TypedValue;
-		if (value == null || value.IsNull())
+		if (value == null || value.IsReference())
 			return result;
 		return value.GetValue();
 	}
@@ -141,7 +141,7 @@ public partial class ArithmeticEvaluator {
 	/// instruction's type, its last operand.
 	/// </summary>
 	private static TypedValue Dereference(TypedValue[] values) {
-		if (values[0].IsNull())
+		if (values[0].IsReference())
 			return values[0];
 		return new PointerAccessor(values[0].ToIntPtr(), (Type)values[values.Length - 1].GetValue());
 	}

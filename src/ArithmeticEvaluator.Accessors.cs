@@ -255,8 +255,8 @@ public partial class ArithmeticEvaluator {
 			return address.ToPointer();
 		}
 
-		public override object ConvertTo(Type type, bool flag) {
-			return wrapped.ConvertTo(type, flag);
+		public override object ConvertTo(Type type, bool isUnsigned) {
+			return wrapped.ConvertTo(type, isUnsigned);
 		}
 	}
 
@@ -361,8 +361,8 @@ public partial class ArithmeticEvaluator {
 			return address.ToPointer();
 		}
 
-		public override object ConvertTo(Type type, bool flag) {
-			return wrapped.ConvertTo(type, flag);
+		public override object ConvertTo(Type type, bool isUnsigned) {
+			return wrapped.ConvertTo(type, isUnsigned);
 		}
 	}
 
@@ -496,8 +496,8 @@ public partial class ArithmeticEvaluator {
 			return new UIntPtr(value);
 		}
 
-		public override object ConvertTo(Type type, bool flag) {
-			return wrapped.ConvertTo(type, flag);
+		public override object ConvertTo(Type type, bool isUnsigned) {
+			return wrapped.ConvertTo(type, isUnsigned);
 		}
 	}
 

@@ -7,9 +7,9 @@ public partial class ArithmeticEvaluator
 	{
 		private int intValue;
 
-		public Int32Value(int receiver)
+		public Int32Value(int value)
 		{
-			this.intValue = receiver;
+			this.intValue = value;
 		}
 
 		public override Type GetValueType()
@@ -107,9 +107,9 @@ public partial class ArithmeticEvaluator
 		/// With the flag the bits are read as unsigned, so -1 is 4294967295; the checked conversion
 		/// itself is Int64Value's.
 		/// </summary>
-		public override object ConvertTo(Type type, bool flag)
+		public override object ConvertTo(Type type, bool isUnsigned)
 		{
-			return new Int64Value(flag ? (long)this.ToUInt32() : this.intValue).ConvertTo(type, false);
+			return new Int64Value(isUnsigned ? (long)this.ToUInt32() : this.intValue).ConvertTo(type, false);
 		}
 
 		/// <summary>
@@ -125,9 +125,9 @@ public partial class ArithmeticEvaluator
 	{
 		private long longValue;
 
-		public Int64Value(long receiver)
+		public Int64Value(long value)
 		{
-			this.longValue = receiver;
+			this.longValue = value;
 		}
 
 		public override Type GetValueType()
@@ -219,9 +219,9 @@ public partial class ArithmeticEvaluator
 		/// Checked, as DoubleValue.ConvertTo is. With the flag the bits are read as unsigned, so -1
 		/// is 18446744073709551615 and fits no target but UInt64.
 		/// </summary>
-		public override object ConvertTo(Type type, bool flag)
+		public override object ConvertTo(Type type, bool isUnsigned)
 		{
-			decimal value = flag ? this.ToUInt64() : this.longValue;
+			decimal value = isUnsigned ? this.ToUInt64() : this.longValue;
 			if (type == typeof(IntPtr))
 			{
 				return new IntPtr((long)value);
@@ -267,9 +267,9 @@ public partial class ArithmeticEvaluator
 	{
 		private float floatValue;
 
-		public FloatValue(float receiver)
+		public FloatValue(float value)
 		{
-			this.floatValue = receiver;
+			this.floatValue = value;
 		}
 
 		public override Type GetValueType()
@@ -360,9 +360,9 @@ public partial class ArithmeticEvaluator
 			return new DoubleValue(this.floatValue).ToUIntPtr();
 		}
 
-		public override object ConvertTo(Type type, bool flag)
+		public override object ConvertTo(Type type, bool isUnsigned)
 		{
-			return new DoubleValue(this.floatValue).ConvertTo(type, flag);
+			return new DoubleValue(this.floatValue).ConvertTo(type, isUnsigned);
 		}
 	}
 
@@ -370,9 +370,9 @@ public partial class ArithmeticEvaluator
 	{
 		private double doubleValue;
 
-		public DoubleValue(double receiver)
+		public DoubleValue(double value)
 		{
-			this.doubleValue = receiver;
+			this.doubleValue = value;
 		}
 
 		public override Type GetValueType()
@@ -483,7 +483,7 @@ public partial class ArithmeticEvaluator
 			return new UIntPtr(value);
 		}
 
-		public override object ConvertTo(Type type, bool flag)
+		public override object ConvertTo(Type type, bool isUnsigned)
 		{
 			if (type == typeof(IntPtr))
 			{
@@ -503,7 +503,7 @@ public partial class ArithmeticEvaluator
 				// expression is checked, so the value first has to fit a uint: -5.0 gives -5
 				// without the flag and throws with it. Fractions truncate toward zero, so 3.9
 				// gives 3.
-				if (!flag)
+				if (!isUnsigned)
 				{
 					return checked((sbyte)this.doubleValue);
 				}
@@ -513,7 +513,7 @@ public partial class ArithmeticEvaluator
 			case TypeCode.Int16:
 				// The flag works as for SByte: without it the range is -32768 to 32767; with it a
 				// negative value throws at the uint step.
-				if (!flag)
+				if (!isUnsigned)
 				{
 					return checked((short)this.doubleValue);
 				}
@@ -542,9 +542,9 @@ public partial class ArithmeticEvaluator
 	{
 		private string stringValue;
 
-		public StringValue(string receiver)
+		public StringValue(string value)
 		{
-			this.stringValue = receiver;
+			this.stringValue = value;
 		}
 
 		public override Type GetValueType()
@@ -595,9 +595,9 @@ public partial class ArithmeticEvaluator
 	{
 		private short shortValue;
 
-		public Int16Value(short receiver)
+		public Int16Value(short value)
 		{
-			this.shortValue = receiver;
+			this.shortValue = value;
 		}
 
 		public override Type GetValueType()
@@ -675,9 +675,9 @@ public partial class ArithmeticEvaluator
 	{
 		private ushort ushortValue;
 
-		public UInt16Value(ushort receiver)
+		public UInt16Value(ushort value)
 		{
-			this.ushortValue = receiver;
+			this.ushortValue = value;
 		}
 
 		public override Type GetValueType()
@@ -743,9 +743,9 @@ public partial class ArithmeticEvaluator
 	{
 		private bool boolValue;
 
-		public BoolValue(bool receiver)
+		public BoolValue(bool value)
 		{
-			this.boolValue = receiver;
+			this.boolValue = value;
 		}
 
 		public override Type GetValueType()
@@ -786,9 +786,9 @@ public partial class ArithmeticEvaluator
 	{
 		private char charValue;
 
-		public CharValue(char receiver)
+		public CharValue(char value)
 		{
-			this.charValue = receiver;
+			this.charValue = value;
 		}
 
 		public override Type GetValueType()
@@ -854,9 +854,9 @@ public partial class ArithmeticEvaluator
 	{
 		private byte byteValue;
 
-		public ByteValue(byte receiver)
+		public ByteValue(byte value)
 		{
-			this.byteValue = receiver;
+			this.byteValue = value;
 		}
 
 		public override Type GetValueType()
@@ -919,9 +919,9 @@ public partial class ArithmeticEvaluator
 	{
 		private sbyte sbyteValue;
 
-		public SByteValue(sbyte receiver)
+		public SByteValue(sbyte value)
 		{
-			this.sbyteValue = receiver;
+			this.sbyteValue = value;
 		}
 
 		public override Type GetValueType()
@@ -988,9 +988,9 @@ public partial class ArithmeticEvaluator
 	{
 		private uint uintValue;
 
-		public UInt32Value(uint receiver)
+		public UInt32Value(uint value)
 		{
-			this.uintValue = receiver;
+			this.uintValue = value;
 		}
 
 		public override Type GetValueType()
@@ -1057,9 +1057,9 @@ public partial class ArithmeticEvaluator
 	{
 		private ulong ulongValue;
 
-		public UInt64Value(ulong receiver)
+		public UInt64Value(ulong value)
 		{
-			this.ulongValue = receiver;
+			this.ulongValue = value;
 		}
 
 		public override Type GetValueType()
@@ -1138,9 +1138,9 @@ public partial class ArithmeticEvaluator
 	{
 		private object objectValue;
 
-		public ObjectValue(object receiver)
+		public ObjectValue(object value)
 		{
-			this.objectValue = receiver;
+			this.objectValue = value;
 		}
 
 		public override Type GetValueType()
@@ -1185,10 +1185,10 @@ public partial class ArithmeticEvaluator
 
 		private TypedValue innerValue;
 
-		public PointerValue(object receiver, Type type)
+		public PointerValue(object value, Type type)
 		{
 			this.innerType = type;
-			this.SetValue(receiver);
+			this.SetValue(value);
 		}
 
 		/// <summary>
@@ -1321,9 +1321,9 @@ public partial class ArithmeticEvaluator
 			return (this.innerObject != null) ? Pointer.Unbox(this.innerObject) : null;
 		}
 
-		public override object ConvertTo(Type T, bool flag)
+		public override object ConvertTo(Type type, bool isUnsigned)
 		{
-			return this.innerValue.ConvertTo(T, flag);
+			return this.innerValue.ConvertTo(type, isUnsigned);
 		}
 	}
 
@@ -1331,9 +1331,9 @@ public partial class ArithmeticEvaluator
 	{
 		private object structValue;
 
-		public HandleValue(object receiver)
+		public HandleValue(object value)
 		{
-			this.structValue = receiver;
+			this.structValue = value;
 		}
 
 		public override Type GetValueType()
@@ -1373,9 +1373,9 @@ public partial class ArithmeticEvaluator
 	{
 		private Array arrayValue;
 
-		public ArrayValue(Array receiver)
+		public ArrayValue(Array value)
 		{
-			this.arrayValue = receiver;
+			this.arrayValue = value;
 		}
 
 		public override Type GetValueType()
@@ -1521,9 +1521,9 @@ public partial class ArithmeticEvaluator
 			return this.StackForm().ToPointer();
 		}
 
-		public virtual object ConvertTo(Type type, bool flag)
+		public virtual object ConvertTo(Type type, bool isUnsigned)
 		{
-			return this.StackForm().ConvertTo(type, flag);
+			return this.StackForm().ConvertTo(type, isUnsigned);
 		}
 	}
 
@@ -1558,9 +1558,9 @@ public partial class ArithmeticEvaluator
 	{
 		private TypedValue innerValue;
 
-		public BoxedItem(TypedValue receiver)
+		public BoxedItem(TypedValue value)
 		{
-			this.innerValue = receiver;
+			this.innerValue = value;
 		}
 
 		public override Type GetValueType()

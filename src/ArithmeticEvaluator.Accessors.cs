@@ -92,9 +92,7 @@ public partial class ArithmeticEvaluator {
 		}
 
 		public override UIntPtr ToUIntPtr() {
-			Type[] parameterTypes = new Type[2];
-			parameterTypes[0] = array.GetType();
-			parameterTypes[1] = typeof(int);
+			Type[] parameterTypes = { array.GetType(), typeof(int) };
 			// Skips visibility checks so Ldelema can take the address of elements whose type is
 			// not accessible from this module.
 			DynamicMethod method = new DynamicMethod("", typeof(UIntPtr), parameterTypes, typeof(ArithmeticEvaluator).Module, true);
@@ -107,10 +105,7 @@ public partial class ArithmeticEvaluator {
 			il.Emit(OpCodes.Ldelema, array.GetType().GetElementType());
 			il.Emit(OpCodes.Conv_U);
 			il.Emit(OpCodes.Ret);
-			object[] arguments = new object[2];
-			arguments[0] = array;
-			arguments[1] = index;
-			return (UIntPtr)method.Invoke(null, arguments);
+			return (UIntPtr)method.Invoke(null, new object[] { array, index });
 		}
 	}
 
@@ -138,15 +133,14 @@ public partial class ArithmeticEvaluator {
 		}
 
 		public override bool ToBoolean() {
-			return (object)method != null;
+			return method != null;
 		}
 
 		/// <summary>
 		/// Gives the entry point of the method's code. This throws if no method is set.
 		/// </summary>
 		public override IntPtr ToIntPtr() {
-			RuntimeMethodHandle handle = method.MethodHandle;
-			return handle.GetFunctionPointer();
+			return method.MethodHandle.GetFunctionPointer();
 		}
 	}
 
@@ -385,15 +379,15 @@ public partial class ArithmeticEvaluator {
 			case TypeCode.SByte:
 			case TypeCode.Int16:
 			case TypeCode.Int32:
-				return new Int32Value(Convert.ToInt32((object)value));
+				return new Int32Value(Convert.ToInt32(value));
 			case TypeCode.Byte:
 			case TypeCode.UInt16:
 			case TypeCode.UInt32:
-				return new Int32Value((int)Convert.ToUInt32((object)value));
+				return new Int32Value((int)Convert.ToUInt32(value));
 			case TypeCode.Int64:
-				return new Int64Value(Convert.ToInt64((object)value));
+				return new Int64Value(Convert.ToInt64(value));
 			case TypeCode.UInt64:
-				return new Int64Value((long)Convert.ToUInt64((object)value));
+				return new Int64Value((long)Convert.ToUInt64(value));
 			// Enums have only integral underlying types, so this branch is reached only if a
 			// non-integral type code comes back.
 			default:

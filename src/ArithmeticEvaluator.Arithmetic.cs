@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 
 public partial class ArithmeticEvaluator {
     /// <summary>
@@ -72,7 +73,7 @@ public partial class ArithmeticEvaluator {
             // System.Reflection.Pointer, so the evaluator keeps a typed pointer rather than a bare
             // integer.
             IntPtr address = new IntPtr(result);
-            object boxed = System.Reflection.Pointer.Box(address.ToPointer(), pointer.GetValueType());
+            object boxed = Pointer.Box(address.ToPointer(), pointer.GetValueType());
             return new PointerValue(boxed, pointer.GetValueType());
         }
         case TypeCode.UInt64: {
@@ -89,7 +90,7 @@ public partial class ArithmeticEvaluator {
             // Same operand choice as the 32-bit pointer case, keyed on UInt64.
             PointerValue pointer = left.GetTypeCode() != typeCode ? (PointerValue)right : (PointerValue)left;
             IntPtr address = new IntPtr(result);
-            object boxed = System.Reflection.Pointer.Box(address.ToPointer(), pointer.GetValueType());
+            object boxed = Pointer.Box(address.ToPointer(), pointer.GetValueType());
             return new PointerValue(boxed, pointer.GetValueType());
         }
         default:

@@ -659,7 +659,7 @@ public partial class ArithmeticEvaluator
 
 		public override int ToInt32()
 		{
-			return (int)this.shortValue;
+			return this.shortValue;
 		}
 
 		/// <summary>
@@ -730,7 +730,7 @@ public partial class ArithmeticEvaluator
 
 		public override int ToInt32()
 		{
-			return (int)this.ushortValue;
+			return this.ushortValue;
 		}
 
 		public override uint ToUInt32()
@@ -841,7 +841,7 @@ public partial class ArithmeticEvaluator
 
 		public override int ToInt32()
 		{
-			return (int)this.charValue;
+			return this.charValue;
 		}
 
 		public override uint ToUInt32()
@@ -896,22 +896,22 @@ public partial class ArithmeticEvaluator
 
 		public override short ToInt16()
 		{
-			return (short)this.byteValue;
+			return this.byteValue;
 		}
 
 		public override ushort ToUInt16()
 		{
-			return (ushort)this.byteValue;
+			return this.byteValue;
 		}
 
 		public override int ToInt32()
 		{
-			return (int)this.byteValue;
+			return this.byteValue;
 		}
 
 		public override uint ToUInt32()
 		{
-			return (uint)this.byteValue;
+			return this.byteValue;
 		}
 	}
 
@@ -975,7 +975,7 @@ public partial class ArithmeticEvaluator
 
 		public override int ToInt32()
 		{
-			return (int)this.sbyteValue;
+			return this.sbyteValue;
 		}
 
 		public override uint ToUInt32()
@@ -1018,8 +1018,7 @@ public partial class ArithmeticEvaluator
 		/// </summary>
 		public override Frame AsFrame()
 		{
-			int num = this.ToInt32();
-			return new Int32Value(num);
+			return new Int32Value(this.ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -1359,8 +1358,7 @@ public partial class ArithmeticEvaluator
 		{
 			if (value != null)
 			{
-				ValueType valueType = value as ValueType;
-				if (valueType == null)
+				if (!(value is ValueType))
 				{
 					throw new ArgumentException();
 				}

@@ -65,7 +65,7 @@ public partial class ArithmeticEvaluator {
 		}
 	}
 
-	private sealed partial class ArrayElementAccessor : Accessor {
+	private sealed class ArrayElementAccessor : Accessor {
 		private Array array;
 
 		private int index;
@@ -109,7 +109,7 @@ public partial class ArithmeticEvaluator {
 		}
 	}
 
-	private sealed partial class MethodAccessor : Frame {
+	private sealed class MethodAccessor : Frame {
 		private MethodBase method;
 
 		public MethodAccessor(MethodBase method) {
@@ -144,7 +144,7 @@ public partial class ArithmeticEvaluator {
 		}
 	}
 
-	private sealed partial class IntPtrAccessor : Frame {
+	private sealed class IntPtrAccessor : Frame {
 		private IntPtr address;
 
 		private TypedValue wrapped;
@@ -254,7 +254,7 @@ public partial class ArithmeticEvaluator {
 		}
 	}
 
-	private sealed partial class UIntPtrAccessor : Frame {
+	private sealed class UIntPtrAccessor : Frame {
 		private UIntPtr address;
 
 		private TypedValue wrapped;
@@ -360,7 +360,7 @@ public partial class ArithmeticEvaluator {
 		}
 	}
 
-	private sealed partial class EnumAccessor : Frame {
+	private sealed class EnumAccessor : Frame {
 		private Enum enumValue;
 
 		private TypedValue wrapped;
@@ -495,7 +495,7 @@ public partial class ArithmeticEvaluator {
 		}
 	}
 
-	private sealed partial class PointerAccessor : Accessor {
+	private sealed class PointerAccessor : Accessor {
 		private IntPtr address;
 
 		private Type targetType;

@@ -366,7 +366,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class DoubleValue : Frame
+	private sealed class DoubleValue : Frame
 	{
 		private double doubleValue;
 
@@ -538,7 +538,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class StringValue : Frame
+	private sealed class StringValue : Frame
 	{
 		private string stringValue;
 
@@ -591,7 +591,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class Int16Value : TypedValue
+	private sealed class Int16Value : TypedValue
 	{
 		private short shortValue;
 
@@ -671,7 +671,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class UInt16Value : TypedValue
+	private sealed class UInt16Value : TypedValue
 	{
 		private ushort ushortValue;
 
@@ -782,7 +782,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class CharValue : TypedValue
+	private sealed class CharValue : TypedValue
 	{
 		private char charValue;
 
@@ -915,7 +915,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class SByteValue : TypedValue
+	private sealed class SByteValue : TypedValue
 	{
 		private sbyte sbyteValue;
 
@@ -984,7 +984,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class UInt32Value : TypedValue
+	private sealed class UInt32Value : TypedValue
 	{
 		private uint uintValue;
 
@@ -1052,7 +1052,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class UInt64Value : TypedValue
+	private sealed class UInt64Value : TypedValue
 	{
 		private ulong ulongValue;
 
@@ -1133,7 +1133,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class ObjectValue : Frame
+	private sealed class ObjectValue : Frame
 	{
 		private object objectValue;
 
@@ -1176,7 +1176,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class PointerValue : Frame
+	private sealed class PointerValue : Frame
 	{
 		private object innerObject;
 
@@ -1326,7 +1326,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class HandleValue : Frame
+	private sealed class HandleValue : Frame
 	{
 		private object structValue;
 
@@ -1552,7 +1552,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class BoxedItem : Accessor
+	private sealed class BoxedItem : Accessor
 	{
 		private TypedValue innerValue;
 
